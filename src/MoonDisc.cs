@@ -88,7 +88,7 @@ namespace MoonPhases
                 {
                     float u = ((xi + 0.5f) / size - 0.5f) / DiscRadiusUv;
                     float v = ((yi + 0.5f) / size - 0.5f) / DiscRadiusUv;
-                    if (u * u + v * v < (1f + 4f * edgeScale) * (1f + 4f * edgeScale))
+                    if ((float)Math.Sqrt(u * u + v * v) < 1f + 4f * edgeScale)
                         discIndex[k++] = yi * size + xi;
                 }
         }

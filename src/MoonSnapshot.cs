@@ -46,6 +46,26 @@ namespace MoonPhases
         public float HorizonFade;
         public float Moonlight01;
         /// <summary>
+        /// Clear-sky transmittance along the line of sight to the Moon; 1 with AtmosphericTint off.
+        /// </summary>
+        public float TransmittanceR, TransmittanceG, TransmittanceB;
+        /// <summary>
+        /// Vertical scale of the disc from refraction, 1 with Refraction off.
+        /// </summary>
+        public float Flattening;
+        /// <summary>
+        /// Share of the disc's contrast lost to the sunlit air in front of it, 0 at night.
+        /// </summary>
+        public float DaySkyVeil01;
+        /// <summary>
+        /// The Moon's light relative to a full Moon high in the sky, 0 below the horizon.
+        /// </summary>
+        public float MoonIlluminance01;
+        /// <summary>
+        /// The moonlit night sky's brightness relative to a full-Moon sky.
+        /// </summary>
+        public float MoonSkyBrightness01;
+        /// <summary>
         /// Fraction of the sun covered, 0 to 1, as it appears on screen; it drives the corona.
         /// </summary>
         public double VisualSolarObscuration01;

@@ -359,6 +359,11 @@ namespace MoonPhases {
             settings.GpuDisc = gpuDiscSetting.Value;
             settings.PhysicalSun = physicalSunSetting.Value;
             settings.SunGlare = sunGlareSetting.Value;
+            // The vanilla-moon fallback keeps the older generation's defaults, with no entries of
+            // their own: a waxing Moon lit on the right, a 0.06 terminator and 0.03 earthshine.
+            settings.WaxingOnRight = true;
+            settings.ShadowSoftness = 0.06f;
+            settings.DarkSideBrightness = 0.03f * earthshineStrengthSetting.Value;
             // The month is held to at least 1 day here, on top of the config range, so the model
             // never gets a zero or negative period.
             lunarSettings = new LunarSettings {

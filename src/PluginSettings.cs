@@ -41,5 +41,8 @@ namespace MoonPhases
         public bool GpuDisc;
         public bool PhysicalSun;
         public float SunGlare;
+        public bool WaxingOnRight;
+        public float ShadowSoftness;
+        public float DarkSideBrightness;
     }
 }

@@ -102,6 +102,25 @@ namespace MoonPhases
 				snap.MoonDir = BodyDirection(frame, phase);
 				snap.MoonTrueDir = snap.MoonDir;
 			}
+			// Parallax lowers the astronomical Moon by the part of the topocentric shift that
+			// LunarModel.ApplySolarObserver has not already applied near new moon. Refraction then
+			// lifts it to its apparent altitude and flattens its disc.
+			double altitude = Math.Asin(Mathf.Clamp(snap.MoonDir.y, -1f, 1f)) * Mathf.Rad2Deg;
+			if (settings.AstronomicalPosition && settings.Parallax)
+			{
+				double parallax = Math.Asin(LunarModel.PlanetRadiusKm / state.MoonDistanceKm
+					* Math.Cos(altitude * Mathf.Deg2Rad)) * Mathf.Rad2Deg;
+				double shiftE = state.ObserverOffsetE - state.SignedElongationDeg;
+				double shiftB = state.ObserverOffsetB - state.LunarLatitudeDeg;
+				altitude -= Math.Max(0.0, parallax - Math.Sqrt(shiftE * shiftE + shiftB * shiftB));
+			}
+			snap.Flattening = settings.Refraction ? (float)Atmosphere.VerticalFlattening(altitude) : 1f;
+			if (settings.Refraction) altitude = Atmosphere.ApparentAltitude(altitude);
+			Vector3 level = new Vector3(snap.MoonDir.x, 0f, snap.MoonDir.z);
+			// Falls back to +z at the zenith, where the horizontal direction vanishes.
+			level = level.sqrMagnitude > 1e-8f ? level.normalized : Vector3.forward;
+			snap.MoonDir = level * Mathf.Cos((float)altitude * Mathf.Deg2Rad)
+				+ Vector3.up * Mathf.Sin((float)altitude * Mathf.Deg2Rad);
 			snap.QuadRotation = Quaternion.LookRotation(snap.MoonDir, pole);
 			Vector3 billboardRight = snap.QuadRotation * Vector3.right;
 			Vector3 billboardUp = snap.QuadRotation * Vector3.up;
@@ -166,6 +185,32 @@ namespace MoonPhases
 			// match the clamp in ApplyLighting.
 			snap.Moonlight01 = Mathf.Clamp(gammaMoonlight, 0f, 1.25f) * trueAltitudeGate;
 			snap.VisualSolarObscuration01 = state.SolarObscuration01;
+
+			Rgb transmittance = settings.AtmosphericExtinction
+				? Atmosphere.Transmittance(Math.Max(-1.0, snap.MoonAltitudeDeg)) : new Rgb(1, 1, 1);
+			snap.TransmittanceR = (float)transmittance.R;
+			snap.TransmittanceG = (float)transmittance.G;
+			snap.TransmittanceB = (float)transmittance.B;
+			// Relative to the zenith, so a full Moon high in the sky gives 1. RelativeBrightness
+			// carries the phase, the distance and the eclipse dimming.
+			double extinction = settings.AtmosphericExtinction
+				? transmittance.Luminance / Atmosphere.Transmittance(90.0).Luminance : 1.0;
+			double light = Math.Max(0.0, state.RelativeBrightness) * extinction;
+			snap.MoonIlluminance01 = (float)light * snap.HorizonFade;
+			// The moonlit sky fades with the Moon's height over the same twilight band as the
+			// daylight with the Sun's.
+			snap.MoonSkyBrightness01 = (float)light * SmoothStep(-0.12f, 0.04f, snap.MoonDir.y);
+
+			// Sky light scattered toward the Moon's direction against the mean radiance of its lit
+			// part, both per unit solar irradiance; the veil is the sky's share of their sum.
+			if (snap.NightOpacity < 1f)
+			{
+				double angle = Math.Acos(Mathf.Clamp(Vector3.Dot(snap.MoonDir, snap.SunDir), -1f, 1f));
+				double sky = Atmosphere.Aureole(angle, snap.SunAltitudeDeg, 1.0).Luminance;
+				double surface = MoonDisc.FullMoonReference * Math.Max(0.0, state.RelativeBrightness)
+					/ Math.Max(0.05, state.IlluminatedFraction) * transmittance.Luminance;
+				snap.DaySkyVeil01 = (float)(sky / Math.Max(1e-12, sky + surface)) * (1f - snap.NightOpacity);
+			}
 			return snap;
 		}
 		public static float SmoothStep(float edge0, float edge1, float x)

@@ -366,7 +366,7 @@ namespace MoonPhases
             // Unflattened, since it only has to cover the sun.
             Place(occluder, origin + snap.EclipseMoonDir * distance * 0.998f, snap.EclipseRotation, moonHalf, 1f, Vector2.up);
 
-            bool eclipse = settings.Eclipses && state.LunarEclipse != LunarEclipseKind.None;
+            bool eclipse = settings.Eclipses && state.LunarEclipse != EclipseKind.None;
             UpdateOptics(eclipse, state, settings);
             // White outside an eclipse, and also while its optics are still building.
             EclipseLight = eclipse && optics != null ? MeanShadowLight(optics, snap.ShadowCenterOnDisc) : new Rgb(1, 1, 1);
@@ -548,7 +548,7 @@ namespace MoonPhases
         {
             if (gpu == null) return "GPU disc not active: " + GpuStatus;
             LunarState state = snap.State;
-            bool eclipse = settings.Eclipses && state.LunarEclipse != LunarEclipseKind.None
+            bool eclipse = settings.Eclipses && state.LunarEclipse != EclipseKind.None
                 && optics != null;
             double earthshine = settings.EarthshineStrength
                 * MoonDisc.EarthshineIrradiance(state.PhaseAngleDeg * Math.PI / 180.0, state.MoonDistanceKm);

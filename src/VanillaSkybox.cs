@@ -19,6 +19,8 @@ namespace MoonPhases
         public static readonly int ExposureId = Shader.PropertyToID("_Exposure");
         public static readonly int FogHeightMinId = Shader.PropertyToID("_FogHeightMin");
         public static readonly int FogHeightMaxId = Shader.PropertyToID("_FogHeightMax");
+        public static readonly int SunSizeId = Shader.PropertyToID("_SunSize");
+        public static readonly int StarBrightnessId = Shader.PropertyToID("_StarBrightness");
 
         /// <summary>
         /// Zero is avoided; this value hides the moon by making it vanishingly small.
@@ -107,6 +109,50 @@ namespace MoonPhases
                 material.SetColor(MoonColorId, original.MoonColor);
                 original.ColorChanged = false;
             }
+        }
+
+        /// <summary>
+        /// Hides the skybox's own sun like HideMoon; showing restores it only when this class had
+        /// hidden it.
+        /// </summary>
+        public void HideSun(Material material, bool hide)
+        {
+            if (material == null || !material.HasProperty(SunSizeId))
+            {
+                return;
+            }
+            var original = this.Track(material);
+            if (hide)
+            {
+                material.SetFloat(SunSizeId, HiddenMoonSize);
+                original.SunHidden = true;
+            }
+            else if (original.SunHidden)
+            {
+                material.SetFloat(SunSizeId, original.SunSize);
+                original.SunHidden = false;
+            }
+        }
+
+        // Scales the star brightness by a factor; a factor of (almost) one restores the original value.
+        public void SetStarFactor(Material material, float factor)
+        {
+            if (material == null || !material.HasProperty(StarBrightnessId))
+            {
+                return;
+            }
+            var original = this.Track(material);
+            if (factor >= 0.9999f)
+            {
+                if (original.StarsChanged)
+                {
+                    material.SetFloat(StarBrightnessId, original.StarBrightness);
+                    original.StarsChanged = false;
+                }
+                return;
+            }
+            material.SetFloat(StarBrightnessId, original.StarBrightness * factor);
+            original.StarsChanged = true;
         }
 
         // Turns the game's moon into a black disc of the given radius (with a small floor).
@@ -253,7 +299,16 @@ namespace MoonPhases
                 {
                     material.SetColor(MoonColorId, original.MoonColor);
                 }
+                if (original.SunHidden)
+                {
+                    material.SetFloat(SunSizeId, original.SunSize);
+                }
+                if (original.StarsChanged)
+                {
+                    material.SetFloat(StarBrightnessId, original.StarBrightness);
+                }
                 original.MoonHidden = original.TextureReplaced = original.ExposureChanged = original.ColorChanged = false;
+                original.SunHidden = original.StarsChanged = false;
             }
             this.observedId = 0;
         }
@@ -297,6 +352,8 @@ namespace MoonPhases
                     MoonSize = material.GetFloat(MoonSizeId),
                     MoonTexture = material.GetTexture(MoonTexId),
                     Exposure = material.HasProperty(ExposureId) ? material.GetFloat(ExposureId) : 1f,
+                    SunSize = material.HasProperty(SunSizeId) ? material.GetFloat(SunSizeId) : 0f,
+                    StarBrightness = material.HasProperty(StarBrightnessId) ? material.GetFloat(StarBrightnessId) : 1f,
                     MoonColor = material.HasProperty(MoonColorId)
                         ? (Color)material.GetColor(MoonColorId)
                         : new Color(0.838f, 1.199f, 1.5f, 1f),
@@ -330,6 +387,10 @@ namespace MoonPhases
             public bool MoonHidden;
             public bool TextureReplaced;
             public bool ExposureChanged;
+            public float SunSize;
+            public bool SunHidden;
+            public float StarBrightness;
+            public bool StarsChanged;
         }
     }
 }
