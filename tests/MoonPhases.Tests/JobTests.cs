@@ -145,6 +145,34 @@ namespace MoonPhases.Tests {
             Assert.Equal(10.0f / 24f + 55f / 1440f, EnvMan.instance.GetDayFraction(), 3);
         }
 
+        [Theory]
+        [InlineData("dawn", 0.15 - 10.0 / 1800.0)]
+        [InlineData("noon", 0.5 - 10.0 / 1800.0)]
+        [InlineData("dusk", 0.85 - 10.0 / 1800.0)]
+        [InlineData("midnight", 1.0 - 10.0 / 1800.0)]
+        [InlineData("06:00", 0.15)]
+        [InlineData("21:00", 0.925)]
+        [InlineData("03:00", 0.075)]
+        public void SetDay_MomentsLandOnTheRawClock(string moment, double raw) {
+            Start();
+            Type("setday 5 " + moment);
+            Assert.InRange(ZNet.instance.GetTimeSeconds(), (5 + raw) * 1800.0 - 0.5, (5 + raw) * 1800.0 + 0.5);
+        }
+
+        [Fact]
+        public void SetDay_RefusesBadInput_AndWarnsWhenTimeGoesBack() {
+            Start();
+            Assert.Contains("Usage: setday <day>", Type("setday"));
+            Assert.Contains("Usage: setday <day>", Type("setday -3"));
+            Assert.Contains("Unknown moment.", Type("setday 5 teatime"));
+            Assert.Contains("Unknown moment.", Type("setday 5 25:00"));
+            Assert.DoesNotContain("Careful", Type("setday 80"));
+            Assert.Contains("Careful: time went backwards.", Type("setday 5"));
+            ZNet.instance.m_standInServer = false;
+            Assert.Contains("the world clock belongs to the server", Type("setday 90"));
+            Assert.InRange(ZNet.instance.GetTimeSeconds(), 5 * 1800.0, 6 * 1800.0);
+        }
+
         [Fact]
         public void MoonGpu_WritesTheComparisonImage() {
             Start();
