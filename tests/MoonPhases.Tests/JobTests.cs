@@ -28,11 +28,16 @@ namespace MoonPhases.Tests {
             File.WriteAllText(ConfigPath, "[" + section + "]\n" + key + " = " + value + "\n");
         }
 
-        private void WaitFor(string text) {
-            for (int i = 0; i < 200 && !Output.Contains(text); i++) {
+        /// <summary>Runs frames in real time, up to about 5 s, until the condition holds.</summary>
+        private static void RunUntil(Func<bool> condition) {
+            for (int i = 0; i < 200 && !condition(); i++) {
                 Frames(1);
                 Thread.Sleep(25);
             }
+        }
+
+        private void WaitFor(string text) {
+            RunUntil(() => Output.Contains(text));
             Assert.Contains(text, Output);
         }
 
@@ -130,7 +135,7 @@ namespace MoonPhases.Tests {
             Assert.Contains("MoonSurface = Procedural", File.ReadAllText(ConfigPath));
             Frames(1);
             Assert.Contains("512px, Procedural surface)", Output);
-            Assert.Contains("Usage: moonsurface <realistic|procedural>", Type("moonsurface"  + " rocky"));
+            Assert.Contains("Usage: moonsurface <realistic|procedural>", Type("moonsurface rocky"));
         }
 
         [Fact]
@@ -198,10 +203,7 @@ namespace MoonPhases.Tests {
             Assert.Contains("CPU disc (GpuDisc off)", Output);
             Material lit = SkyBuffer.StandInDraws.Select(d => d.material).Single(m => m.renderQueue == 2601);
             Texture2D disc = (Texture2D)lit.GetTexture(Shader.PropertyToID("_MainTex"));
-            for (int i = 0; i < 200 && disc.GetPixels().All(p => p.a == 0f); i++) {
-                Frames(1);
-                Thread.Sleep(25);
-            }
+            RunUntil(() => disc.GetPixels().Any(p => p.a > 0f));
             Assert.Contains(disc.GetPixels(), p => p.r > 0.1f);
             Assert.Equal(0.00001f, SkyFloat("_MoonSize"));
             // A full moon high up leaves about 1 / 3.4 of the stars.
