@@ -91,7 +91,6 @@ namespace BepInEx.Configuration {
                 }
             }
             foreach (ConfigEntryBase entry in changed) {
-                entry.RaiseSettingChanged();
                 OnSettingChanged(entry, false);
             }
         }
@@ -167,8 +166,6 @@ namespace BepInEx.Configuration {
 
         // Parses, clamps and stores a value read from the file (caller holds the file's lock); true if it changed.
         internal abstract bool SetText(string text);
-
-        internal abstract void RaiseSettingChanged();
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase {
@@ -179,9 +176,7 @@ namespace BepInEx.Configuration {
             value = Clamp(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
-        // Setting clamps, and only a real change raises the events and saves (as SaveOnConfigSet = true).
+        // Setting clamps, and only a real change raises the event and saves (as SaveOnConfigSet = true).
         public T Value {
             get {
                 lock (ConfigFile.Gate) {
@@ -196,7 +191,6 @@ namespace BepInEx.Configuration {
                     }
                     this.value = clamped;
                 }
-                RaiseSettingChanged();
                 ConfigFile.OnSettingChanged(this, true);
             }
         }
@@ -216,8 +210,6 @@ namespace BepInEx.Configuration {
             value = parsed;
             return true;
         }
-
-        internal override void RaiseSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 
         private T Clamp(T candidate) =>
             Description.AcceptableValues == null ? candidate : (T)Description.AcceptableValues.Clamp(candidate);

@@ -25,11 +25,7 @@ namespace BepInEx {
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute {
-        public BepInProcess(string ProcessName) {
-            this.ProcessName = ProcessName;
-        }
-
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public class PluginInfo {
@@ -41,7 +37,6 @@ namespace BepInEx {
 
         public BepInPlugin Metadata { get; }
         public string Location { get; }
-        public BaseUnityPlugin Instance { get; internal set; }
         internal Type PluginType { get; }
     }
 
@@ -53,7 +48,6 @@ namespace BepInEx {
                     ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
                 info = new PluginInfo(metadata, GetType().Assembly.Location, GetType());
             }
-            info.Instance = this;
             Info = info;
             Logger = new ManualLogSource(info.Metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), info.Metadata);

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class EnvSetup {
-    public string m_name = "Clear";
     public float m_sunAngle = 60f;
     public float m_lightIntensityDay = 1.2f;
     public float m_lightIntensityNight = 0.3f;

@@ -57,7 +57,6 @@ namespace UnityEngine {
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3 {
@@ -88,7 +87,6 @@ namespace UnityEngine {
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Vector4 {
@@ -98,7 +96,6 @@ namespace UnityEngine {
 
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
     }
 
     public struct Quaternion {
@@ -180,7 +177,6 @@ namespace UnityEngine {
             return v + q.w * t + Vector3.Cross(u, t);
         }
 
-        public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
     }
 
     public struct Matrix4x4 {

@@ -28,7 +28,6 @@ namespace UnityEngine {
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
         public override int GetHashCode() => id;
-        public override string ToString() => name;
 
         // Immediate in the stand-in: the object compares equal to null at once.
         public static void Destroy(Object obj) {
@@ -48,8 +47,6 @@ namespace UnityEngine {
     public class GameObject : Object {
         internal static readonly List<GameObject> Live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) {
             this.name = name;
@@ -124,7 +121,7 @@ namespace UnityEngine {
     }
 
     public class Behaviour : Component {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
     }
 
     public sealed class Coroutine { }
@@ -258,7 +255,6 @@ namespace UnityEngine {
 
         public static void RunFrame(float deltaSeconds = 1f / 30f) {
             Time.frameCount++;
-            Time.time += deltaSeconds;
             Time.unscaledTime += deltaSeconds;
             Time.deltaTime = Time.unscaledDeltaTime = deltaSeconds;
             Send("Update");
@@ -287,7 +283,7 @@ namespace UnityEngine {
             RenderTexture.active = null;
             Routines.Clear();
             Time.frameCount = 0;
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
+            Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
         }
     }
 }

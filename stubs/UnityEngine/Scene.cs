@@ -19,7 +19,6 @@ namespace UnityEngine {
 
     public static class Time {
         public static int frameCount { get; internal set; }
-        public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
@@ -148,9 +147,7 @@ namespace UnityEngine {
         }
 
         public static void SetGlobalVector(int nameID, Vector4 value) { lock (Globals) Globals[nameID] = value; }
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
         public static void SetGlobalColor(int nameID, Color value) => SetGlobalVector(nameID, new Vector4(value.r, value.g, value.b, value.a));
-        public static void SetGlobalColor(string name, Color value) => SetGlobalColor(PropertyToID(name), value);
         public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
 
         public static Vector4 GetGlobalVector(int nameID) {
@@ -172,7 +169,6 @@ namespace UnityEngine {
 
         // True once the material holds the property (a Set* call adds it).
         public bool HasProperty(int nameID) => floats.ContainsKey(nameID) || vectors.ContainsKey(nameID) || textures.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float f) ? f : 0f;
         public void SetFloat(int nameID, float value) => floats[nameID] = value;

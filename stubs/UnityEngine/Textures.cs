@@ -14,7 +14,6 @@ namespace UnityEngine {
     public class Texture : Object {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public virtual int mipmapCount => 1;
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
@@ -39,7 +38,7 @@ namespace UnityEngine {
             levels = new Array[count];
         }
 
-        public override int mipmapCount => levels.Length;
+        public int mipmapCount => levels.Length;
 
         // Keeps a copy of the data for the level.
         public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) {

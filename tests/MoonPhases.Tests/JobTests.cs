@@ -11,11 +11,6 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 namespace MoonPhases.Tests {
-    /// <summary>Stands in for another sky mod that draws its own Moon; the loader finds it in this assembly.</summary>
-    [BepInPlugin("com.zephyrfit.astralskies", "Another sky", "1.0.0")]
-    public class AnotherMoonMod : BaseUnityPlugin {
-    }
-
     /// <summary>One test a job, through the plug-in as the host joins it.</summary>
     public class JobTests : HostedTest {
         private static readonly string[] MoonKeys = {
@@ -257,7 +252,7 @@ namespace MoonPhases.Tests {
 
         [Fact]
         public void AnotherMoonMod_IsReported() {
-            Start(HostWorld.PluginFiles.Concat(new[] { "MoonPhases.Tests.dll" }).ToArray());
+            Start(HostWorld.PluginFiles.Concat(new[] { "AstralSkies.dll" }).ToArray());
             Assert.Contains("Another sky mod that draws its own Moon is installed", Output);
         }
 
