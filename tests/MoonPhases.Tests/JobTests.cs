@@ -39,7 +39,7 @@ namespace MoonPhases.Tests {
         private static CommandBuffer SkyBuffer =>
             Camera.main.GetCommandBuffers(CameraEvent.AfterSkybox).Single(b => b.name == "MoonPhases sky");
 
-        private static int[] DrawnQueues => SkyBuffer.StandInDraws.Select(d => d.material.renderQueue).ToArray();
+        private static string[] DrawnParts => SkyBuffer.StandInDraws.Select(d => d.material.name).ToArray();
 
         [Fact]
         public void Load_WritesConfig_InstallsPatches_RegistersCommands() {
@@ -145,18 +145,20 @@ namespace MoonPhases.Tests {
             Assert.Equal(10.0f / 24f + 55f / 1440f, EnvMan.instance.GetDayFraction(), 3);
         }
 
+        // The lead of 10 s is 1/180 of a day on the raw clock; the game's clock stretches the raw day
+        // 0.15..0.85 onto 0.25..0.75 and squeezes each night quarter into 0.15.
         [Theory]
-        [InlineData("dawn", 0.15 - 10.0 / 1800.0)]
-        [InlineData("noon", 0.5 - 10.0 / 1800.0)]
-        [InlineData("dusk", 0.85 - 10.0 / 1800.0)]
-        [InlineData("midnight", 1.0 - 10.0 / 1800.0)]
-        [InlineData("06:00", 0.15)]
-        [InlineData("21:00", 0.925)]
-        [InlineData("03:00", 0.075)]
-        public void SetDay_MomentsLandOnTheRawClock(string moment, double raw) {
+        [InlineData("dawn", 0.15 - 1 / 180.0, 0.25 - 1 / 180.0 / 0.6)]
+        [InlineData("noon", 0.5 - 1 / 180.0, 0.5 - 1 / 180.0 / 1.4)]
+        [InlineData("dusk", 0.85 - 1 / 180.0, 0.75 - 1 / 180.0 / 1.4)]
+        [InlineData("midnight", 1.0 - 1 / 180.0, 1.0 - 1 / 180.0 / 0.6)]
+        [InlineData("21:00", 0.925, 0.875)]
+        [InlineData("03:00", 0.075, 0.125)]
+        public void SetDay_MomentsLandOnTheRawClock_AndTheGameClock(string moment, double raw, double clock) {
             Start();
             Type("setday 5 " + moment);
             Assert.InRange(ZNet.instance.GetTimeSeconds(), (5 + raw) * 1800.0 - 0.5, (5 + raw) * 1800.0 + 0.5);
+            Assert.Equal(clock, EnvMan.instance.GetDayFraction(), 3);
         }
 
         [Fact]
@@ -174,42 +176,59 @@ namespace MoonPhases.Tests {
         }
 
         [Fact]
-        public void MoonGpu_WritesTheComparisonImage() {
+        public void MoonGpu_WritesTheComparisonImage_AtEverySize() {
             Start();
-            string report = Type("moongpu 826");
             string png = Path.Combine(Paths.ConfigPath, "MoonPhases", "gpu-vs-cpu.png");
-            Assert.True(File.Exists(png), report);
-            Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(png).Take(4).ToArray());
+            // The ends of the range, and 826 and 990, which once overflowed the disc's index.
+            foreach (int size in new[] { 64, 826, 990, 1024 }) {
+                Assert.Contains("GPU vs CPU at " + size + "px", Type("moongpu " + size));
+                // A PNG whose header gives the CPU and GPU halves side by side: 2 × size wide.
+                byte[] image = File.ReadAllBytes(png);
+                Assert.Equal(new byte[] { 137, 80, 78, 71 }, image.Take(4).ToArray());
+                Assert.Equal(2 * size, (image[18] << 8) | image[19]);
+            }
         }
 
         [Fact]
-        public void MoonKeys_OneKeyForTheNight() {
+        public void MoonKeys_OneKeyForTheNight_TheLastOneRemoved() {
             Start();
             Frames(14, 1f);
             // World day 1 at 22:00: the night of day 1, whose midnight is full moon.
             Assert.Equal(new[] { "moon_full" }, MoonKeys.Where(ZoneSystem.instance.GetGlobalKey).ToArray());
             Assert.Contains("Moon phase key moon_full (night of day 1)", Output);
+            // The night of day 3 is still full at its noon (elongation 199°), waning gibbous at its
+            // midnight (205°); that of day 18 is new at noon and midnight, a waxing crescent by the next noon.
+            Type("setday 3 22:00");
+            Frames(3, 1f);
+            Assert.Equal(new[] { "moon_waning_gibbous" }, MoonKeys.Where(ZoneSystem.instance.GetGlobalKey).ToArray());
+            Type("setday 18 22:00");
+            Frames(3, 1f);
+            Assert.Equal(new[] { "moon_new" }, MoonKeys.Where(ZoneSystem.instance.GetGlobalKey).ToArray());
         }
 
         [Fact]
-        public void PositionalMoon_CpuBake_HidesVanillaMoon_FadesStars_DimsSkyInEclipse() {
-            Preset("6 - Physics", "GpuDisc", "false");
+        public void PositionalMoon_GpuDiscOrCpuBake_HidesVanillaMoon_FadesStars_DimsSkyInEclipse() {
             Start();
-            Assert.Contains("CPU disc (GpuDisc off)", Output);
-            Material lit = SkyBuffer.StandInDraws.Select(d => d.material).Single(m => m.renderQueue == 2601);
-            Texture2D disc = (Texture2D)lit.GetTexture(Shader.PropertyToID("_MainTex"));
-            RunUntil(() => disc.GetPixels().Any(p => p.a > 0f));
-            Assert.Contains(disc.GetPixels(), p => p.r > 0.1f);
+            // GpuDisc is on by default: halo behind, the GPU disc as the lit part, the fog haze over it.
+            Assert.Equal(new[] { "MoonPhases_Halo", "MoonPhases_GpuDisc", "MoonPhases_Haze" }, DrawnParts);
             Assert.Equal(0.00001f, SkyFloat("_MoonSize"));
             // A full moon high up leaves about 1 / 3.4 of the stars.
             Assert.InRange(SkyFloat("_StarBrightness"), 0.2f, 0.4f);
-            Assert.DoesNotContain(2602, DrawnQueues);
+
+            EditConfig("GpuDisc", "false");
+            WaitFor("CPU disc (GpuDisc off)");
+            Frames(1);
+            Assert.Equal(new[] { "MoonPhases_Halo", "MoonPhases_Lit", "MoonPhases_Haze" }, DrawnParts);
+            Material lit = SkyBuffer.StandInDraws.Select(d => d.material).Single(m => m.name == "MoonPhases_Lit");
+            Texture2D disc = (Texture2D)lit.GetTexture(Shader.PropertyToID("_MainTex"));
+            RunUntil(() => disc.GetPixels().Any(p => p.a > 0f));
+            Assert.Contains(disc.GetPixels(), p => p.r > 0.1f);
 
             Type("setday 76 10:56");
             Frames(2);
             Assert.InRange(SkyFloat("_Exposure"), 0.12f, 0.99f);
-            Assert.Contains(2602, DrawnQueues);
-            Assert.Contains(2597, DrawnQueues);
+            Assert.Contains("MoonPhases_SunOccluder", DrawnParts);
+            Assert.Contains("MoonPhases_Corona", DrawnParts);
         }
 
         [Fact]
@@ -220,22 +239,40 @@ namespace MoonPhases.Tests {
             Texture2D moon = (Texture2D)RenderSettings.skybox.GetTexture(Shader.PropertyToID("_MoonTex"));
             Assert.Equal("MoonPhases_Fallback", moon.name);
             Assert.Contains(moon.GetPixels(), p => p.r > 0.9f);
+            // The disc is centred on the texture's corner, radius _MoonSize² × _MoonTexScale = 0.405 of
+            // it: half a radius to the right is column 52 of row 0, to the left column 204.
+            Func<int, float> column = u => moon.GetPixels()[u].r;
+            Type("setday 24");   // waxing, near first quarter: lit on the right
+            Frames(1);
+            Assert.True(column(52) > 0.5f && column(204) < 0.1f);
+            Type("setday 10");   // waning, near last quarter: lit on the left
+            Frames(1);
+            Assert.True(column(52) < 0.1f && column(204) > 0.5f);
+            Type("setday 18");   // new: dark
+            Frames(1);
+            Assert.True(column(52) < 0.1f && column(204) < 0.1f);
             Assert.Contains("The positional moon is not active.", Type("moongpu"));
         }
 
         [Fact]
-        public void SceneLighting_FollowsTheMoon_StealthSeesVanilla() {
+        public void SceneLighting_FollowsTheMoonAndTheEclipse_StealthSeesVanilla() {
             Start();
             Light light = EnvMan.instance.m_dirLight;
-            float modded = light.intensity;
-            float stealth = StealthSystem.instance.GetLightLevel(new Vector3(0f, 0f, 0f));
-            Assert.Equal(modded, light.intensity);
             Vector3 moon = Plugin.Instance.GetSnapshot(false).MoonTrueDir;
             Assert.True(Vector3.Dot(light.transform.forward, -moon) > 0.999f);
 
+            // In the total solar eclipse the light, ambient and fog are dimmed against the vanilla ones.
+            Type("setday 76 10:55");
+            Frames(1);
+            float intensity = light.intensity;
+            Color ambient = RenderSettings.ambientLight, fog = RenderSettings.fogColor;
+            float stealth = StealthSystem.instance.GetLightLevel(new Vector3(0f, 0f, 0f));
+            Assert.Equal(intensity, light.intensity);
             Type("<Delete>");
             Frames(1);
-            Assert.NotEqual(modded, light.intensity, 3);
+            Assert.True(intensity < light.intensity * 0.5f);
+            Assert.True(ambient.g < RenderSettings.ambientLight.g * 0.5f);
+            Assert.True(fog.g < RenderSettings.fogColor.g * 0.5f);
             Assert.Equal(StealthSystem.instance.GetLightLevel(new Vector3(0f, 0f, 0f)), stealth, 3);
         }
 
@@ -271,10 +308,14 @@ namespace MoonPhases.Tests {
         }
 
         [Fact]
-        public void PhysicalSun_HidesTheGameSun_OffRestoresIt() {
+        public void PhysicalSun_DrawnInPlaceOfTheGameSun_OffRestoresIt() {
             Preset("6 - Physics", "PhysicalSun", "true");
             Start();
             Assert.Equal(0.00001f, SkyFloat("_SunSize"));
+            Type("setday 5 noon");
+            Frames(1);
+            Assert.Contains(DrawnParts, name => name.EndsWith("_SunGlare"));
+            Assert.Contains(DrawnParts, name => name.EndsWith("_Sun"));
             EditConfig("PhysicalSun", "false");
             WaitFor("Moon Phases config reloaded.");
             Frames(1);

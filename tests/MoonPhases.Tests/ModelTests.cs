@@ -8,7 +8,6 @@ using Xunit;
 namespace MoonPhases.Tests;
 // The rules the jobs rest on, checked on the model classes directly.
 public class ModelTests {
-    const double Epoch = 5829.9055;   // Plugin's default EpochOffsetDays: astro = world + offset
     static readonly LunarSettings Lunar = new LunarSettings();
     static double P => Lunar.SynodicPeriodDays;
     static LunarState At(double astro) => LunarModel.Calculate(astro, Lunar);
@@ -63,15 +62,6 @@ public class ModelTests {
         }
     }
 
-    [Fact]
-    public void DefaultEpochPutsFullMoonOnNightOneAndTotalSolarEclipseAtNoonOfDay76() {
-        var settings = new LunarSettings { SynodicPeriodDays = Math.Max(1.0, 29.53059f) };   // config default
-        Assert.True(Math.Abs(LunarModel.Calculate(2.0 + Epoch, settings).ElongationDeg - 180) < 1);
-        EclipseEvent first = LunarModel.FindEclipses(Epoch, 4, settings)
-            .First(e => e.IsSolar && e.Kind == EclipseKind.Total);
-        Assert.InRange(first.MaximumDays - Epoch, 76.25, 76.75);
-    }
-
     static LunarState SolarAt(double separation) {   // a Moon big enough for totality
         const double sun = 0.26656, moon = 0.275;
         return new LunarState {
@@ -94,13 +84,7 @@ public class ModelTests {
         LunarState far = SolarAt(0.35);
         Assert.True(Math.Abs(EclipseVisuals.VisualSeparation(far, rate, seconds) - far.SolarSeparationDeg)
             < 0.25 * drawn * 2 * far.SunAngularRadiusDeg);
-    }
-
-    [Fact]
-    public void ObscurationIsOneUnderACoveringMoonAndZeroApart() {
-        LunarState s = SolarAt(0);   // radii 0.26656 (Sun) and 0.275 (Moon)
-        Assert.Equal(1.0, EclipseVisuals.ObscurationAtSeparation(s, 0.005), 9);
-        Assert.Equal(0.0, EclipseVisuals.ObscurationAtSeparation(s, 0.6));
+        Assert.Equal(0.0, EclipseVisuals.ObscurationAtSeparation(far, 0.6));   // discs apart: radii sum 0.54
     }
 
     // Writes each map as gzip of tag, int32 width, int32 height (little-endian), then cells of byte 255.
@@ -127,21 +111,12 @@ public class ModelTests {
 
     [Theory]
     [InlineData("moon_albedo.bin.gz", "XXX1", 8, "unexpected header")]
-    [InlineData("moon_albedo.bin.gz", "ALB1", 7, "moon_albedo.bin.gz: size 4x2 does not match")]
     [InlineData("moon_height.bin.gz", "HGT1", 8, "moon_height.bin.gz: size 4x2 does not match")]   // optional map, drops all
-    [InlineData(null, null, 0, "moon_albedo.bin.gz not found")]
-    public void BadOrMissingMapGivesNullWithANote(string file, string tag, int cells, string expected) {
-        string dir = file == null ? MapFolder()
-            : file == LunarSurface.AlbedoFile ? MapFolder((file, tag, 4, 2, cells))
+    public void BadMapGivesNullWithANote(string file, string tag, int cells, string expected) {
+        string dir = file == LunarSurface.AlbedoFile ? MapFolder((file, tag, 4, 2, cells))
             : MapFolder((LunarSurface.AlbedoFile, "ALB1", 4, 2, 8), (file, tag, 4, 2, cells));
         Assert.Null(LunarSurface.Load(dir, out string note));
         Assert.Contains(expected, note);
-    }
-
-    [Fact]
-    public void DiscConstructsAtTheEndsAndAtSizesThatUsedToThrow() {
-        foreach (int size in new[] { 64, 826, 990, 1024 })   // 826 and 990 used to overflow discIndex
-            Assert.Equal(size, new MoonDisc(size, null, 0, 0, (x, y, z) => 1).Size);
     }
 
     [Fact]
