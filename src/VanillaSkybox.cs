@@ -142,17 +142,7 @@ namespace MoonPhases
                 return;
             }
             var original = this.Track(material);
-            if (factor >= 0.9999f)
-            {
-                if (original.StarsChanged)
-                {
-                    material.SetFloat(StarBrightnessId, original.StarBrightness);
-                    original.StarsChanged = false;
-                }
-                return;
-            }
-            material.SetFloat(StarBrightnessId, original.StarBrightness * factor);
-            original.StarsChanged = true;
+            ScaleTracked(material, StarBrightnessId, original.StarBrightness, ref original.StarsChanged, factor);
         }
 
         // Turns the game's moon into a black disc of the given radius (with a small floor).
@@ -184,18 +174,24 @@ namespace MoonPhases
                 return;
             }
             var original = this.Track(material);
-            // Values at or above 0.9999 are treated as one and restore the stored exposure.
+            ScaleTracked(material, ExposureId, original.Exposure, ref original.ExposureChanged, factor);
+        }
+
+        // Sets a float to its stored value times a factor. Values at or above 0.9999 are treated as
+        // one and restore the stored value, if it had been changed.
+        static void ScaleTracked(Material material, int id, float stored, ref bool changed, float factor)
+        {
             if (factor >= 0.9999f)
             {
-                if (original.ExposureChanged)
+                if (changed)
                 {
-                    material.SetFloat(ExposureId, original.Exposure);
-                    original.ExposureChanged = false;
+                    material.SetFloat(id, stored);
+                    changed = false;
                 }
                 return;
             }
-            material.SetFloat(ExposureId, original.Exposure * factor);
-            original.ExposureChanged = true;
+            material.SetFloat(id, stored * factor);
+            changed = true;
         }
 
         // Replaces the game's moon texture with a phase-shaded fallback, rebuilt when the phase changes.
