@@ -68,37 +68,46 @@ internal sealed class GpuMoonDisc : IDisposable
         this.maxHeight = maps.MaxHeightM;
 
         var clock = Stopwatch.StartNew();
-        this.albedo = BuildAlbedo(maps);
-        // Placeholders keep every sampler bound when a map is absent; the Relief flags record
-        // which maps are real.
-        this.elevation = hasHeight ? BuildElevation(maps) : Placeholder(TextureFormat.RFloat);
-        this.hapke = hasHapke ? BuildHapke(maps) : Placeholder(TextureFormat.RGBAFloat);
-        // The 600 texels must match the array in UploadEclipse and the Profile indices 0..599 it
-        // samples.
-        this.eclipseLut = new Texture2D(600, 1, TextureFormat.RGBAFloat, mipChain: false, linear: true)
+        try
         {
-            name = "MoonPhases_EclipseLut",
-        };
-        // Bilinear filtering interpolates between profile samples, and Clamp holds the end values
-        // instead of wrapping.
-        eclipseLut.filterMode = FilterMode.Bilinear;
-        eclipseLut.wrapMode = TextureWrapMode.Clamp;
-        eclipseLut.hideFlags = HideFlags.HideAndDontSave;
+            this.albedo = BuildAlbedo(maps);
+            // Placeholders keep every sampler bound when a map is absent; the Relief flags record
+            // which maps are real.
+            this.elevation = hasHeight ? BuildElevation(maps) : Placeholder(TextureFormat.RFloat);
+            this.hapke = hasHapke ? BuildHapke(maps) : Placeholder(TextureFormat.RGBAFloat);
+            // The 600 texels must match the array in UploadEclipse and the Profile indices 0..599 it
+            // samples.
+            this.eclipseLut = new Texture2D(600, 1, TextureFormat.RGBAFloat, mipChain: false, linear: true)
+            {
+                name = "MoonPhases_EclipseLut",
+            };
+            // Bilinear filtering interpolates between profile samples, and Clamp holds the end values
+            // instead of wrapping.
+            eclipseLut.filterMode = FilterMode.Bilinear;
+            eclipseLut.wrapMode = TextureWrapMode.Clamp;
+            eclipseLut.hideFlags = HideFlags.HideAndDontSave;
 
-        this.Material = new Material(shader)
+            this.Material = new Material(shader)
+            {
+                name = "MoonPhases_GpuDisc",
+                hideFlags = HideFlags.HideAndDontSave,
+            };
+            Material.SetTexture(AlbedoTexId, albedo);
+            Material.SetTexture(HeightTexId, elevation);
+            Material.SetTexture(HapkeTexId, hapke);
+            Material.SetTexture(EclipseLutId, eclipseLut);
+            // x is the maximum height in metres; y and z mark whether real elevation and Hapke maps
+            // are bound instead of placeholders.
+            Material.SetVector(ReliefId, new Vector4(maxHeight, hasHeight ? 1f : 0f, hasHapke ? 1f : 0f, 0f));
+            // Starts as the identity tint with zero alpha.
+            Material.SetVector(TintId, new Vector4(1f, 1f, 1f, 0f));
+        }
+        catch
         {
-            name = "MoonPhases_GpuDisc",
-            hideFlags = HideFlags.HideAndDontSave,
-        };
-        Material.SetTexture(AlbedoTexId, albedo);
-        Material.SetTexture(HeightTexId, elevation);
-        Material.SetTexture(HapkeTexId, hapke);
-        Material.SetTexture(EclipseLutId, eclipseLut);
-        // x is the maximum height in metres; y and z mark whether real elevation and Hapke maps
-        // are bound instead of placeholders.
-        Material.SetVector(ReliefId, new Vector4(maxHeight, hasHeight ? 1f : 0f, hasHapke ? 1f : 0f, 0f));
-        // Starts as the identity tint with zero alpha.
-        Material.SetVector(TintId, new Vector4(1f, 1f, 1f, 0f));
+            // Textures already built are destroyed before TryCreate reports the error.
+            Dispose();
+            throw;
+        }
 
         this.Description = $"GPU disc ({albedo.width}x{albedo.height} albedo, "
             + (hasHeight ? $"{elevation.width}x{elevation.height} elevation" : "no elevation")

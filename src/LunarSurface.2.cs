@@ -232,7 +232,7 @@ namespace MoonPhases
             int y0 = Mathf.Clamp(Mathf.FloorToInt(fy), 0, height - 1);
             int y1 = Mathf.Clamp(y0 + 1, 0, height - 1);
             float tx = fx - x0;
-            float ty = fy - y0;
+            float ty = Mathf.Clamp01(fy - y0);
             // Adding width before the second modulo wraps x0 = -1 to the last column.
             int ax = ((x0 % width) + width) % width;
             int bx = (ax + 1) % width;

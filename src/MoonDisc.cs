@@ -81,16 +81,18 @@ namespace MoonPhases
                 }
             discIndex = new int[count];
             int k = 0;
-            // This pass must select exactly the pixels counted above, or discIndex overflows or
-            // keeps unused trailing entries.
+            // This pass selects the pixels counted above; one within float rounding of the margin
+            // may fall the other way, so the fill stops at the count and the array keeps what it
+            // filled.
             for (int yi = 0; yi < size; yi++)
                 for (int xi = 0; xi < size; xi++)
                 {
                     float u = ((xi + 0.5f) / size - 0.5f) / DiscRadiusUv;
                     float v = ((yi + 0.5f) / size - 0.5f) / DiscRadiusUv;
-                    if ((float)Math.Sqrt(u * u + v * v) < 1f + 4f * edgeScale)
+                    if (k < count && (float)Math.Sqrt(u * u + v * v) < 1f + 4f * edgeScale)
                         discIndex[k++] = yi * size + xi;
                 }
+            if (k < count) Array.Resize(ref discIndex, k);
         }
 
         public bool HasSurface => surface != null;

@@ -155,8 +155,9 @@ namespace MoonPhases
             mode = newMode;
             surfaceLongitudeOffset = longitudeOffsetDeg;
             reliefStrength = relief;
+            // Force a libration recompute; a job already running then hands on the marker too.
             if (changed)
-                appliedLibrationLon = float.NaN;   // force a libration recompute
+                appliedLibrationLon = pendingLibrationLon = float.NaN;
 
             return changed;
         }

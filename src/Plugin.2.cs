@@ -200,7 +200,7 @@ namespace MoonPhases
 
 			Color fog = RenderSettings.fogColor;
 			fog -= env.m_fogColorNight * (nightInt * (1f - Mathf.Lerp(
-				s.NightFogWithoutMoon, 1f, Mathf.Min(1f, snap.Moonlight01))));
+				s.NightFogWithoutMoon, 1f, Mathf.Min(1f, lunar))));
 			fog -= (env.m_fogColorDay * dayInt + env.m_fogColorMorning * morningInt
 				+ env.m_fogColorEvening * eveningInt) * (1f - Mathf.Lerp(0.35f, 1f, solar));
 			// Subtractions can go below zero, so each channel is clamped; fog alpha is left as is.

@@ -351,11 +351,11 @@ namespace MoonPhases
             // Forces the next GetSnapshot to recompute with the new settings, even within the same
             // frame.
             snapshotFrame = -1;
-            if (recreateTextures && skyRenderer != null)
+            if (recreateTextures)
             {
                 // Dropping the renderer lets LateUpdate create a new one at the new size.
                 // rendererFailed is cleared so a previous failure does not block that new attempt.
-                skyRenderer.Dispose();
+                skyRenderer?.Dispose();
                 skyRenderer = null;
                 rendererFailed = false;
             }

@@ -638,6 +638,8 @@ namespace MoonPhases {
             if (moonKeysEnteredAt < 0f) {
                 moonKeysEnteredAt = now;
                 nextMoonKeyCheck = now + 10.0f;
+                // A new world, or the same one entered again, has not been asked anything yet.
+                moonKeysAsked.Clear();
             }
             // Checked every 2 s rather than every frame, after the first 10 s in the world.
             if (now < nextMoonKeyCheck) {

@@ -177,10 +177,10 @@ internal static class SceneLighting
         RenderSettings.ambientLight = newAmbient;
 
         var fog = RenderSettings.fogColor;
-        // Subtracts nothing when moonlight or the sun is full. The result is clamped at zero and
-        // keeps the fog alpha.
+        // Subtracts nothing when moonlight or the sun is full, or with moonlight off. The result is
+        // clamped at zero and keeps the fog alpha.
         fog -= env.m_fogColorNight * (nightInt * (1f - Mathf.Lerp(
-            cfg.NightFogWithoutMoon, 1f, Mathf.Min(1f, snapshot.Moonlight01))));
+            cfg.NightFogWithoutMoon, 1f, Mathf.Min(1f, cfg.Moonlight ? snapshot.Moonlight01 : 1f))));
         fog -= (env.m_fogColorDay * dayInt + env.m_fogColorMorning * morningInt + env.m_fogColorEvening * eveningInt)
             * (1f - Mathf.Lerp(0.35f, 1f, solarFactor));
         RenderSettings.fogColor = new Color(

@@ -62,11 +62,11 @@ namespace MoonPhases
 
         private float VeilBoost
         {
-            // While the sky is dimmed this returns 1/SkyDimming, capped at 100 by the 0.01 floor,
-            // so parts multiplied by it come out near their undimmed level once the sky veil
-            // applies the dimming. For example, dimming 0.5 gives a boost of 2, and dimming 0.001
-            // is capped at 100.
-            get { return SkyDimming < 0.999f ? 1f / Mathf.Max(0.01f, SkyDimming) : 1f; }
+            // While the sky is dimmed and the physical sun's sky veil applies the dimming, this
+            // returns 1/SkyDimming, capped at 100 by the 0.01 floor, so parts multiplied by it
+            // come out near their undimmed level. For example, dimming 0.5 gives a boost of 2, and
+            // dimming 0.001 is capped at 100. Without the veil it is 1.
+            get { return DrawsSun && SkyDimming < 0.999f ? 1f / Mathf.Max(0.01f, SkyDimming) : 1f; }
         }
 
         /// <summary>Attaches the buffers to cameras as they render.</summary>
@@ -616,8 +616,14 @@ namespace MoonPhases
             if (diff != null)
             {
                 diff.Apply(false);
-                System.IO.File.WriteAllBytes(pngPath, ImageConversion.EncodeToPNG(diff));
-                UnityEngine.Object.Destroy(diff);
+                try
+                {
+                    System.IO.File.WriteAllBytes(pngPath, ImageConversion.EncodeToPNG(diff));
+                }
+                finally
+                {
+                    UnityEngine.Object.Destroy(diff);
+                }
             }
 
             hasLitKey = false; // CPU re-bake above overwrote the disc pixels; force a real rebake next frame

@@ -28,7 +28,7 @@ namespace MoonPhases
         const float HiddenMoonSize = 0.00001f;
 
         Texture2D fallbackTexture;
-        int fallbackKey = int.MinValue;
+        (int, float, float, float, float) fallbackKey = (int.MinValue, 0f, 0f, 0f, 0f);
 
         int observedId;
         bool observedCompatible;
@@ -194,7 +194,8 @@ namespace MoonPhases
             changed = true;
         }
 
-        // Replaces the game's moon texture with a phase-shaded fallback, rebuilt when the phase changes.
+        // Replaces the game's moon texture with a phase-shaded fallback, rebuilt when the phase, the
+        // disc size or a setting it is drawn with changes.
         public void ApplyFallbackPhase(Material material, LunarState state, PluginSettings settings)
         {
             if (!IsCompatible(material) || !material.HasProperty(MoonTexScaleId))
@@ -202,13 +203,15 @@ namespace MoonPhases
                 return;
             }
             var original = this.Track(material);
+            // The UV radius of the disc on the moon texture is MoonSize² × _MoonTexScale.
+            float uvRadius = original.MoonSize * original.MoonSize * material.GetFloat(MoonTexScaleId);
             // Phase is rounded to 0.25°, and the sign keeps waxing and waning apart; at exactly 0°
             // both give the same key.
-            int key = Mathf.RoundToInt((float)state.PhaseAngleDeg * 4f) * (state.IsWaxing ? 1 : -1);
+            var key = (Mathf.RoundToInt((float)state.PhaseAngleDeg * 4f) * (state.IsWaxing ? 1 : -1),
+                uvRadius, settings.Brightness, settings.ShadowSoftness, settings.DarkSideBrightness);
             if (this.fallbackTexture == null || key != this.fallbackKey)
             {
-                // The UV radius of the disc on the moon texture is MoonSize² × _MoonTexScale.
-                this.BuildFallback(original.MoonSize * original.MoonSize * material.GetFloat(MoonTexScaleId), state, settings);
+                this.BuildFallback(uvRadius, state, settings);
                 this.fallbackKey = key;
             }
             if (material.GetTexture(MoonTexId) != this.fallbackTexture)

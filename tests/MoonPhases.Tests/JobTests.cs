@@ -204,6 +204,12 @@ namespace MoonPhases.Tests {
             Type("setday 18 22:00");
             Frames(3, 1f);
             Assert.Equal(new[] { "moon_new" }, MoonKeys.Where(ZoneSystem.instance.GetGlobalKey).ToArray());
+            // Leaving the world and joining another on the same night sets that night's key there too.
+            Object.Destroy(ZoneSystem.instance.gameObject);
+            Frames(1);
+            new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
+            Frames(14, 1f);
+            Assert.Equal(new[] { "moon_new" }, MoonKeys.Where(ZoneSystem.instance.GetGlobalKey).ToArray());
         }
 
         [Fact]
@@ -248,6 +254,12 @@ namespace MoonPhases.Tests {
             Type("setday 10");   // waning, near last quarter: lit on the left
             Frames(1);
             Assert.True(column(52) < 0.1f && column(204) > 0.5f);
+            // A change of brightness at the same phase rebuilds the texture.
+            float lit = column(204);
+            EditConfig("Brightness", "0.5");
+            WaitFor("Moon Phases config reloaded.");
+            Frames(1);
+            Assert.Equal(lit * 0.5f, column(204), 1);
             Type("setday 18");   // new: dark
             Frames(1);
             Assert.True(column(52) < 0.1f && column(204) < 0.1f);
@@ -277,6 +289,18 @@ namespace MoonPhases.Tests {
         }
 
         [Fact]
+        public void SceneLighting_MoonlightOff_LeavesTheNightFogVanilla() {
+            Preset("4 - Moonlight", "Enabled", "false");
+            Start();
+            Type("setday 18 22:00");   // a new-moon night
+            Frames(1);
+            Color fog = RenderSettings.fogColor;
+            Type("<Delete>");
+            Frames(1);
+            Assert.Equal(RenderSettings.fogColor.b, fog.b, 4);
+        }
+
+        [Fact]
         public void WeatherMod_NightGlowFollowsThePhase_ItsMoonIsZeroed() {
             Start(HostWorld.PluginFiles.Concat(new[] { "WeatherOverhaul.dll" }).ToArray());
             Assert.Contains("The weather mod's moonlit sky follows this Moon's phase.", Output);
@@ -285,6 +309,11 @@ namespace MoonPhases.Tests {
             Type("setday 16 22:00");
             Frames(2);
             Assert.InRange(Shader.GetGlobalVector("_WO_NightSky").z, 0.01f, fullMoonGlow * 0.5f);
+            // Near totality the sky is dimmed, but without the physical Sun no veil dims the corona back.
+            Type("setday 76 10:56");
+            Frames(2);
+            Material corona = SkyBuffer.StandInDraws.Select(d => d.material).Single(m => m.name == "MoonPhases_Corona");
+            Assert.Equal(Color.white, corona.GetColor(Shader.PropertyToID("_Color")) with { a = 1f });
         }
 
         [Fact]
