@@ -75,9 +75,8 @@ internal sealed class GpuMoonDisc : IDisposable
             // which maps are real.
             this.elevation = hasHeight ? BuildElevation(maps) : Placeholder(TextureFormat.RFloat);
             this.hapke = hasHapke ? BuildHapke(maps) : Placeholder(TextureFormat.RGBAFloat);
-            // The 600 texels must match the array in UploadEclipse and the Profile indices 0..599 it
-            // samples.
-            this.eclipseLut = new Texture2D(600, 1, TextureFormat.RGBAFloat, mipChain: false, linear: true)
+            // One texel per profile bin, as UploadEclipse fills them.
+            this.eclipseLut = new Texture2D(EclipseOptics.ProfileBins, 1, TextureFormat.RGBAFloat, mipChain: false, linear: true)
             {
                 name = "MoonPhases_EclipseLut",
             };
@@ -228,9 +227,8 @@ internal sealed class GpuMoonDisc : IDisposable
     private void UploadEclipse(EclipseOptics optics)
     {
         this.lutOptics = optics;
-        // SetPixels needs exactly width × height colours, so this must stay equal to the LUT
-        // width.
-        var pixels = new Color[600];
+        // SetPixels needs exactly width × height colours: one per profile bin.
+        var pixels = new Color[EclipseOptics.ProfileBins];
         for (int i = 0; i < pixels.Length; i++)
         {
             Rgb sample = optics.Profile(i);

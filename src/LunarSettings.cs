@@ -7,17 +7,17 @@ internal sealed class LunarSettings
     {
         // This is 1 at the real synodic month, and every period scales with it; 59.061176 days
         // gives 2.
-        get { return SynodicPeriodDays / 29.530588; }
+        get { return SynodicPeriodDays / LunarModel.EarthSynodicMonth; }
     }
 
-    public double SiderealPeriodDays { get { return 27.321661 * TimeScale; } }
+    public double SiderealPeriodDays { get { return LunarModel.EarthSiderealMonth * TimeScale; } }
 
-    public double DraconicPeriodDays { get { return 27.212221 * TimeScale; } }
+    public double DraconicPeriodDays { get { return LunarModel.EarthDraconicMonth * TimeScale; } }
 
-    public double AnomalisticPeriodDays { get { return 27.55455 * TimeScale; } }
+    public double AnomalisticPeriodDays { get { return LunarModel.EarthAnomalisticMonth * TimeScale; } }
 
-    public double SynodicPeriodDays = 29.530588;
-    public double InclinationDeg = 5.145;
+    public double SynodicPeriodDays = LunarModel.EarthSynodicMonth;
+    public double InclinationDeg = LunarModel.EarthInclinationDeg;
     public bool EllipticalOrbit = true;
     public bool DistanceVariation = true;
     public bool OrbitalInclination = true;

@@ -236,16 +236,15 @@ namespace MoonPhases
             double lonStepDeg = 360.0 / heightWidth;
             // The pole is a singularity; stop level strips a few hundred km from it.
             double cosLat = Math.Max(0.05, Math.Cos(latDeg * Math.PI / 180));
-            double radiusM = 1.7374e6;
             // Widening the longitude step by 1/cos(lat) keeps the two samples one map pixel apart
             // on the ground, so the same metre divisor serves east and north. Example: at 60°
             // latitude the step doubles. Beyond about 87° the 0.05 floor stops the widening.
             double eastRange = lonStepDeg / cosLat;
             // Central differences: a positive east slope means the ground rises toward the east.
             east = (Height(lonDeg + eastRange, latDeg) - Height(lonDeg - eastRange, latDeg))
-                   / (2 * lonStepDeg * (Math.PI / 180) * radiusM);
+                   / (2 * lonStepDeg * (Math.PI / 180) * MoonRadiusM);
             north = (Height(lonDeg, latDeg + lonStepDeg) - Height(lonDeg, latDeg - lonStepDeg))
-                    / (2 * lonStepDeg * (Math.PI / 180) * radiusM);
+                    / (2 * lonStepDeg * (Math.PI / 180) * MoonRadiusM);
         }
 
         // Read-only access to the raw maps.

@@ -784,7 +784,7 @@ namespace MoonPhases
                     if (dx * dx + dy * dy > 1f) continue;
                     float x = dx - shadowCenter.x;
                     float y = dy - shadowCenter.y;
-                    sum += shadow.At(Mathf.Sqrt(x * x + y * y) * 1737.4);
+                    sum += shadow.At(Mathf.Sqrt(x * x + y * y) * LunarModel.MoonRadiusKm);
                     count++;
                 }
             }
@@ -1151,7 +1151,6 @@ namespace MoonPhases
             sunProfileKey = key;
             // The aureole is evaluated with the altitude floored at the horizon.
             double elevation = Math.Max(0.0, apparentAltitude);
-            double exposure = 4.0;
             double profileTotal = SolarRadiance.SolidAngle(displayRadiusDeg);
             for (int i = 0; i < SunProfileSamples; i++)
             {
@@ -1163,7 +1162,7 @@ namespace MoonPhases
                     ? Atmosphere.Aureole(angle * Math.PI / 180.0, elevation, aerosol) * profileTotal
                     : new Rgb(0, 0, 0);
                 Rgb corrected = transmitted * SolarRadiance.EyeHalo(angle, displayRadiusDeg, 256);
-                Rgb sample = (aureole + corrected) * (exposure * SolarRadiance.EdgeFade(display, SunGlareExtent));
+                Rgb sample = (aureole + corrected) * (SolarRadiance.Exposure * SolarRadiance.EdgeFade(display, SunGlareExtent));
                 // Sample round(127 / 6) = 21 sits at about 0.99 display radii, the limb.
                 if (i == (int)Math.Round((SunProfileSamples - 1.0) / SunGlareExtent)) LastSunGlareLimb = sample;
                 sunProfilePixels[i] = new Color((float)sample.R, (float)sample.G, (float)sample.B, 1f);
