@@ -319,7 +319,7 @@ namespace MoonPhases
             double p = Clamp(phaseAngleDeg, 0.0, 180.0);
             // Capping the index at 179 keeps i + 1 within the 181 entries. p = 180 then uses a
             // fraction of 1. Example: p = 10.25 gives 0.6710366 - 0.0196445 * 0.25 = 0.666125.
-            int i = (int)Math.Min(179, (int)p);
+            int i = Math.Min(179, (int)p);
             return phaseLaw[i] + (phaseLaw[i + 1] - phaseLaw[i]) * (p - i);
         }
 

@@ -159,13 +159,12 @@ namespace MoonPhases
             foreach (int i in discIndex)
             {
                 // Display frame -> body frame: latitude libration first, then longitude libration.
-                double byT = sy[i] * clLat - sz[i] * sl, bz = sy[i] * sl + sz[i] * clLat;
-                double bx = sx[i] * clLon + bz * so;
-                double byy = byT;
-                double bzb = -sx[i] * so + bz * clLon;
-                bxs[i] = (float)bx; bys[i] = (float)byy; bzs[i] = (float)bzb;
+                double by = sy[i] * clLat - sz[i] * sl, z1 = sy[i] * sl + sz[i] * clLat;
+                double bx = sx[i] * clLon + z1 * so;
+                double bz = -sx[i] * so + z1 * clLon;
+                bxs[i] = (float)bx; bys[i] = (float)by; bzs[i] = (float)bz;
 
-                LunarSurface.ToLonLat(bx, byy, bzb, longitudeOffset, out double lon, out double lat);
+                LunarSurface.ToLonLat(bx, by, bz, longitudeOffset, out double lon, out double lat);
                 HapkeParameters p = basePars;
                 if (maps != null && maps.HasAlbedo)           // albedo and photometric parameters from the maps
                 {
@@ -173,7 +172,7 @@ namespace MoonPhases
                     maps.Parameters(lon, lat, ref p);
                 }
                 else
-                    p.W = basePars.W * procedural(bx, byy, bzb);
+                    p.W = basePars.W * procedural(bx, by, bz);
 
                 // Hs is floored because Bake divides the phase tangent by it.
                 W[i] = (float)p.W; B[i] = (float)p.B; C[i] = (float)p.C; Bs0[i] = (float)p.Bs0; Hs[i] = (float)Math.Max(0.001, p.Hs);
@@ -189,7 +188,7 @@ namespace MoonPhases
                     maps.Slope(lon, lat, out dx, out dy);
                     dx *= reliefStrength; dy *= reliefStrength;
                     // Eastward and northward surface tangents, turned into the display frame.
-                    double lonAngle = Math.Atan2(bx, bzb), lat0 = Math.Asin(Math.Max(-1.0, Math.Min(1.0, byy)));
+                    double lonAngle = Math.Atan2(bx, bz), lat0 = Math.Asin(Math.Max(-1.0, Math.Min(1.0, by)));
                     BodyToDisc(Math.Cos(lonAngle), 0.0, -Math.Sin(lonAngle), clLat, sl, clLon, so, out double aex, out double aey, out double aez);
                     double tlatX = -Math.Sin(lat0) * Math.Sin(lonAngle), tlatY = Math.Cos(lat0), tlatZ = -Math.Sin(lat0) * Math.Cos(lonAngle);
                     BodyToDisc(tlatX, tlatY, tlatZ, clLat, sl, clLon, so, out double anx, out double any, out double anz);
@@ -239,11 +238,10 @@ namespace MoonPhases
         private static void DiscToBody(double x, double y, double z, double cl, double sl, double co, double so,
             out double bx, out double by, out double bz)
         {
-            double y1 = y * cl - z * sl, z1 = y * sl + z * cl;
+            double z1 = y * sl + z * cl;
             bx = x * co + z1 * so;
-            double z2 = -x * so + z1 * co;
-            bz = z2;
-            by = y1;
+            by = y * cl - z * sl;
+            bz = -x * so + z1 * co;
         }
 
         /// <summary>Renders the lit disc into RGBA bytes (Size^2 x 4): the visible fraction of the Sun with optional terrain

@@ -995,12 +995,12 @@ namespace MoonPhases {
                     "Rendering: {0}; light {1}; transmittance {2:0.000}, refraction-flattening {3:0.000}.",
                     skyRenderer.Describe(), SceneLighting.Describe(), snap.TransmittanceG, snap.Flattening));
             }
-            if (state.SolarEclipse != 0) {
+            if (state.SolarEclipse != EclipseKind.None) {
                 context?.AddString(string.Format(
                     "Solar eclipse, {0}: {1:0.0}% of the Sun covered.",
                     LunarModel.KindName(state.SolarEclipse), snap.VisualSolarObscuration01 * 100.0));
             }
-            if (state.LunarEclipse != 0) {
+            if (state.LunarEclipse != EclipseKind.None) {
                 context?.AddString(string.Format(
                     "Lunar eclipse, {0}: umbra over {1:0}% of the disc.",
                     LunarModel.KindName(state.LunarEclipse), state.UmbralCoverage01 * 100.0));

@@ -334,13 +334,12 @@ namespace MoonPhases
             if (cloudLayer >= 0 && cloudLayer != layer)
             {
                 layer = cloudLayer;
-                int cloudLayer2 = layer;
-                corona.Object.layer = cloudLayer2;
-                lit.Object.layer = cloudLayer2;
-                haze.Object.layer = cloudLayer2;
-                halo.Object.layer = cloudLayer2;
-                occluder.Object.layer = cloudLayer2;
-                if (sunDisc != null) { sunDisc.Object.layer = cloudLayer2; sunGlare.Object.layer = cloudLayer2; }
+                corona.Object.layer = layer;
+                lit.Object.layer = layer;
+                haze.Object.layer = layer;
+                halo.Object.layer = layer;
+                occluder.Object.layer = layer;
+                if (sunDisc != null) { sunDisc.Object.layer = layer; sunGlare.Object.layer = layer; }
             }
 
 
@@ -377,7 +376,7 @@ namespace MoonPhases
             double earthshine = settings.EarthshineStrength
                 * MoonDisc.EarthshineIrradiance(phaseAngle, state.MoonDistanceKm);
             double earthshineDisplay = ToneMap
-                .ApplyLocal(new Rgb(1, 1, 1) * (earthshine * 1.5 / Math.Max(1e-9, 1.0)),
+                .ApplyLocal(new Rgb(1, 1, 1) * (earthshine * 1.5),
                     textures.Adaptation, settings.ToneExponent).G;
 
             Color skyColor = RenderSettings.fogColor.linear;
@@ -563,7 +562,7 @@ namespace MoonPhases
             cpu.BuildSurface(librLon, librLat);
             byte[] cpuBytes = new byte[size * size * 4];
             cpu.Bake(light, cpuBytes);
-            double cpuMs = sw.ElapsedMilliseconds;
+            long cpuMs = sw.ElapsedMilliseconds;
 
             // Render the GPU disc with the CPU bake's adaptation and read it back.
             gpu.SetFrame(light, librLon, librLat, cpu.LastAdaptation, Color.white, 1f);
@@ -637,7 +636,7 @@ namespace MoonPhases
             return string.Format("GPU vs CPU at {0}px, phase {1:0.0} deg{2}: {3} disc pixels, mean {4:0.####} vs {5:0.####} " +
                 "(ratio {6:0.###}), mean abs diff {7:0.####}, max {8:0.###}, correlation {9:0.####}; CPU bake {10} ms",
                 size, state.PhaseAngleDeg, eclipse ? ", eclipse" : "", n, meanG, meanC,
-                meanG / Math.Max(1e-9, meanC), sumAbs / Math.Max(1, n), maxAbs, corr, (long)cpuMs);
+                meanG / Math.Max(1e-9, meanC), sumAbs / Math.Max(1, n), maxAbs, corr, cpuMs);
         }
 
         private static float DecodeSrgb(byte b)

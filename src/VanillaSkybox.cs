@@ -99,7 +99,7 @@ namespace MoonPhases
                 material.SetFloat(MoonSizeId, HiddenMoonSize);
                 original.MoonHidden = true;
             }
-            else if (!hide && original.MoonHidden)
+            else if (original.MoonHidden)
             {
                 material.SetFloat(MoonSizeId, original.MoonSize);
                 original.MoonHidden = false;
@@ -354,7 +354,7 @@ namespace MoonPhases
                     SunSize = material.HasProperty(SunSizeId) ? material.GetFloat(SunSizeId) : 0f,
                     StarBrightness = material.HasProperty(StarBrightnessId) ? material.GetFloat(StarBrightnessId) : 1f,
                     MoonColor = material.HasProperty(MoonColorId)
-                        ? (Color)material.GetColor(MoonColorId)
+                        ? material.GetColor(MoonColorId)
                         : new Color(0.838f, 1.199f, 1.5f, 1f),
                 };
                 if (original.MoonColor.maxColorComponent < 0.001f)
