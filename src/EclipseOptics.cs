@@ -80,10 +80,10 @@ internal sealed class EclipseOptics {
 			int x = (int)(Math.Abs(r - D * defl) / binW);
 			if (x < Bins) {
 				// Heights above 60 km lie outside Atmosphere's shell, so their transmittance is 1.
-				Rgb telComp = Rgb.Exp(Atmosphere.TangentOpticalDepth(h * 1000, 200) * -1.0);
+				Rgb transmittance = Rgb.Exp(Atmosphere.TangentOpticalDepth(h * 1000, 200) * -1.0);
 				// r × 0.01 is the ring area of the 0.01 km step, less a 2π that the division below
 				// also leaves out.
-				earthLight[x] += telComp * (r * 0.01 * cf);
+				earthLight[x] += transmittance * (r * 0.01 * cf);
 			}
 		}
 		// Turn the histogram into brightness per unit area of each ring.

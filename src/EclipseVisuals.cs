@@ -47,10 +47,10 @@ internal static class EclipseVisuals
 
         // This is the distance below the peak in units of drawnExtent, floored at 0 once the
         // magnitude reaches the peak.
-        double latitude = Math.Max(0d, (peakMagnitude - state.SolarMagnitude) / drawnExtent);
-        // This is cubic near the peak and tends to latitude far from it, so modelExtent follows
-        // the model far out and flattens onto the peak. At latitude 1 the rounding is 0.5.
-        double rounding = latitude * latitude * latitude / (1d + latitude * latitude);
+        double belowPeak = Math.Max(0d, (peakMagnitude - state.SolarMagnitude) / drawnExtent);
+        // This is cubic near the peak and tends to belowPeak far from it, so modelExtent follows
+        // the model far out and flattens onto the peak. At belowPeak 1 the rounding is 0.5.
+        double rounding = belowPeak * belowPeak * belowPeak / (1d + belowPeak * belowPeak);
         double modelExtent = peakMagnitude - drawnExtent * rounding;
 
         // Nothing is blended at magnitude 0 and all of the rounding from 0.1 on, so first contact

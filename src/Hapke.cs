@@ -91,31 +91,31 @@ static class Hapke {
 		// mu is clamped to 1 so that rounding just above 1 cannot make Acos return NaN.
 		double i = Math.Acos(Math.Min(1.0, mu0));           // incidence angle
 		double e = Math.Acos(Math.Min(1.0, mu));            // emission angle
-		double cotth = Math.Tan(thetaBar);
-		double invxth = 1.0 / cotth;                        // cot(theta_bar)
-		double sc = 1.0 / Math.Sqrt(1.0 + Math.PI * cotth * cotth);
+		double tanThetaBar = Math.Tan(thetaBar);
+		double cotThetaBar = 1.0 / tanThetaBar;
+		double sc = 1.0 / Math.Sqrt(1.0 + Math.PI * tanThetaBar * tanThetaBar);
 		psi = Math.Max(0, Math.Min(Math.PI, psi));
 		// Capping the half-angle at 1.5 rad keeps the tangent finite at psi = π, where etap ≈
 		// 6e-13.
 		double etap = Math.Exp(-2.0 * Math.Tan(Math.Min(0.5 * psi, 1.5)));
 		double sinPsi2Half = Math.Sin(0.5 * psi) * Math.Sin(0.5 * psi);
 		double cosPsi = Math.Cos(psi);
-		double xi1 = E1(i, invxth), f1 = E2(i, invxth);
-		double xi2 = E1(e, invxth), f2 = E2(e, invxth);
-		double eta1 = sc * (Math.Cos(i) + Math.Sin(i) * cotth * f1 / (2.0 - xi1));
-		double eta2 = sc * (Math.Cos(e) + Math.Sin(e) * cotth * f2 / (2.0 - xi2));
+		double xi1 = E1(i, cotThetaBar), f1 = E2(i, cotThetaBar);
+		double xi2 = E1(e, cotThetaBar), f2 = E2(e, cotThetaBar);
+		double eta1 = sc * (Math.Cos(i) + Math.Sin(i) * tanThetaBar * f1 / (2.0 - xi1));
+		double eta2 = sc * (Math.Cos(e) + Math.Sin(e) * tanThetaBar * f2 / (2.0 - xi2));
 		// Which formulas apply depends on whether incidence or emission is larger; the branches
 		// swap the roles of the two angles.
 		if (i <= e) {
 			double sigma = 2.0 - xi2 - psi / Math.PI * xi1;
-			mu0e = sc * (Math.Cos(i) + Math.Sin(i) * cotth * (cosPsi * f2 + sinPsi2Half * f1) / sigma);
-			mue  = sc * (Math.Cos(e) + Math.Sin(e) * cotth * (f2 - sinPsi2Half * f1) / sigma);
+			mu0e = sc * (Math.Cos(i) + Math.Sin(i) * tanThetaBar * (cosPsi * f2 + sinPsi2Half * f1) / sigma);
+			mue  = sc * (Math.Cos(e) + Math.Sin(e) * tanThetaBar * (f2 - sinPsi2Half * f1) / sigma);
 			shadow = mue / eta2 * mu0 / eta1 * sc
 				/ (1.0 - etap + etap * sc * mu0 / eta1);
 		} else {
 			double sigma = 2.0 - xi1 - psi / Math.PI * xi2;
-			mu0e = sc * (Math.Cos(i) + Math.Sin(i) * cotth * (f1 - sinPsi2Half * f2) / sigma);
-			mue  = sc * (Math.Cos(e) + Math.Sin(e) * cotth * (cosPsi * f1 + sinPsi2Half * f2) / sigma);
+			mu0e = sc * (Math.Cos(i) + Math.Sin(i) * tanThetaBar * (f1 - sinPsi2Half * f2) / sigma);
+			mue  = sc * (Math.Cos(e) + Math.Sin(e) * tanThetaBar * (cosPsi * f1 + sinPsi2Half * f2) / sigma);
 			shadow = mue / eta2 * mu0 / eta1 * sc
 				/ (1.0 - etap + etap * sc * mu / eta2);
 		}

@@ -183,7 +183,7 @@ namespace MoonPhases
                 {
                     // Stored in H0 as the start height for the horizon search, in the units of
                     // maps.MaxHeightM.
-                    double sinH = maps.Height(lon, lat);
+                    double heightM = maps.Height(lon, lat);
                     double dx, dy;
                     maps.Slope(lon, lat, out dx, out dy);
                     dx *= reliefStrength; dy *= reliefStrength;
@@ -200,7 +200,7 @@ namespace MoonPhases
                     nz = sz[i] - (dx * aez + dy * anz);
                     double inv = 1.0 / Math.Sqrt(nx * nx + ny * ny + nz * nz);
                     nx *= inv; ny *= inv; nz *= inv;
-                    H0[i] = (float)sinH;
+                    H0[i] = (float)heightM;
                 }
                 nxs[i] = (float)nx; nys[i] = (float)ny; nzs[i] = (float)nz;
             }
@@ -255,7 +255,7 @@ namespace MoonPhases
             double phase = light.PhaseAngleRad, cosG = Math.Cos(phase), g = Math.Tan(0.5 * Math.Min(phase, 3.1));
             // Treated as a unit vector, since its dot product with the sphere normal is used as
             // the sine of the Sun's elevation.
-            double sx_ = light.SunX, sy_ = light.SunY, sz_ = light.SunZ;
+            double sunX = light.SunX, sunY = light.SunY, sunZ = light.SunZ;
             double fullRef = FullMoonReference, tone = light.ToneExponent;
             HapkeParameters basePars = HapkeParameters.LrocGlobal;
             var tabSun = new RoughnessTable(phase, cosG, basePars.ThetaBar);
@@ -266,7 +266,7 @@ namespace MoonPhases
             // Sun direction in the body frame, for the horizon search.
             double clLat = s != null ? Math.Cos(s.LibLat * Deg) : 1, slLat = s != null ? Math.Sin(s.LibLat * Deg) : 0;
             double clLon = s != null ? Math.Cos(s.LibLon * Deg) : 1, soLon = s != null ? Math.Sin(s.LibLon * Deg) : 0;
-            DiscToBody(sx_, sy_, sz_, clLat, slLat, clLon, soLon, out double zx, out double zy, out double zz);
+            DiscToBody(sunX, sunY, sunZ, clLat, slLat, clLon, soLon, out double sunBodyX, out double sunBodyY, out double sunBodyZ);
             // Terrain shadows need the relief built into the surface.
             bool shadows = light.Shadows && s != null && s.HasRelief;
             double storeInv = 1.0 / StoreScale;
@@ -281,16 +281,16 @@ namespace MoonPhases
 
             foreach (int i in discIndex)
             {
-                double nd = sx[i] * sx_ + sy[i] * sy_ + sz[i] * sz_;     // cos(incidence), smooth sphere
+                double nd = sx[i] * sunX + sy[i] * sunY + sz[i] * sunZ;     // cos(incidence), smooth sphere
                 double relElevation = Math.Asin(Math.Max(-1.0, Math.Min(1.0, nd)));
-                double sahead = 0.0;
+                double horizon = 0.0;
                 // Horizons are searched only while the Sun is between 4 deg below and 25 deg above
-                // the smooth horizon. Elsewhere sahead stays 0.
+                // the smooth horizon. Elsewhere horizon stays 0.
                 if (s != null && shadows && relElevation > -4.0 * Deg && relElevation < 25.0 * Deg)
-                    sahead = HorizonElevation(s, i, zx, zy, zz, nd);
+                    horizon = HorizonElevation(s, i, sunBodyX, sunBodyY, sunBodyZ, nd);
                 // Elevation in solar radii. Example: 0.5 radius above the horizon gives
                 // SolarDiscAbove(0.5), about 0.80 of the disc visible.
-                visible[i] = (float)SolarDiscAbove((relElevation - sahead) / SunRadiusRad);
+                visible[i] = (float)SolarDiscAbove((relElevation - horizon) / SunRadiusRad);
             }
 
             float Visible(int i) => visible[i];
@@ -303,21 +303,21 @@ namespace MoonPhases
                     : (visible[i] * 4f + (Visible(i - 1) + Visible(i + 1) + Visible(i - size) + Visible(i + size)) * 2f
                        + Visible(i - size - 1) + Visible(i - size + 1) + Visible(i + size - 1) + Visible(i + size + 1)) / 16f;
             }
-            double ladSum = 0, ladCount = 0;
+            double adaptationSum = 0, adaptationCount = 0;
             foreach (int i in discIndex)
             {
                 if (s == null) break;
                 double nxi = s.Nx[i], nyi = s.Ny[i], nzi = s.Nz[i];
                 // Limb pixels have nz 0; the floor keeps table lookups and mu0/(mu0 + mu) finite.
                 double cosi = Math.Max(1e-4, nzi);                          // cosine towards the observer
-                double kd = nxi * sx_ + nyi * sy_ + nzi * sz_;              // normal-aware incidence
-                double mu = smoothedVisible[i];
+                double kd = nxi * sunX + nyi * sunY + nzi * sunZ;              // normal-aware incidence
+                double sunVisible = smoothedVisible[i];
                 double ordinary = s.W[i] * GreenAlbedoRatio;
-                double nightAlbedo = 0.0;
+                double sunlitReflectance = 0.0;
                 Rgb rgb;
 
                 // Lit only if some of the Sun is visible and the tilted normal faces it.
-                if (mu > 0 && kd > 0)
+                if (sunVisible > 0 && kd > 0)
                 {
                     tabSun.Lookup(kd, cosi, out double mu0e, out double mue, out double sh);
                     double phaseTerm = Hapke.DoubleHenyeyGreenstein(cosG, s.B[i], s.C[i]);
@@ -325,12 +325,12 @@ namespace MoonPhases
                     // Hs.
                     double opposition = s.Bs0[i] / (1 + g / s.Hs[i]);
                     double mult = HLookup(mu0e, ordinary) * HLookup(mue, ordinary) - 1;
-                    nightAlbedo = ordinary / (4 * Math.PI) * mu0e / (mu0e + mue) * (phaseTerm * (1 + opposition) + mult) * sh;
+                    sunlitReflectance = ordinary / (4 * Math.PI) * mu0e / (mu0e + mue) * (phaseTerm * (1 + opposition) + mult) * sh;
                 }
 
                 // Starting from the visible fraction means the eclipse factor scales only
                 // sunlight; earthshine is added afterwards, undimmed.
-                rgb = new Rgb(mu, mu, mu);
+                rgb = new Rgb(sunVisible, sunVisible, sunVisible);
                 if (light.Eclipse != null)
                 {
                     // Only a solar-eclipse overlay dims the sunlight itself, by the same factor on every channel.
@@ -340,12 +340,12 @@ namespace MoonPhases
                     rgb *= light.Eclipse.At(Math.Sqrt(dx * dx + dy * dy) * MoonRadiusKm);
                 }
                 // The division cancels the green scaling: the color factor is (1.131, 1.0, 0.821).
-                rgb = ReflectanceColor * (1.0 / GreenAlbedoRatio) * rgb * (nightAlbedo / fullRef);
+                rgb = ReflectanceColor * (1.0 / GreenAlbedoRatio) * rgb * (sunlitReflectance / fullRef);
                 // Adaptation averages only mostly sunlit pixels clear of the soft edge. With none,
                 // it defaults to 1.0.
-                if (mu > 0.5 && edge[i] > 0.99f)
+                if (sunVisible > 0.5 && edge[i] > 0.99f)
                 {
-                    ladSum += rgb.Luminance; ladCount++;
+                    adaptationSum += rgb.Luminance; adaptationCount++;
                 }
 
                 if (tabEarth != null)
@@ -353,32 +353,32 @@ namespace MoonPhases
                     // Earthshine: light arriving from the observer's direction, tinted by the lighting's earthshine color.
                     tabEarth.Lookup(cosi, cosi, out double mu0Em, out double mueM, out double shM);
                     double phaseTerm = Hapke.DoubleHenyeyGreenstein(1, s.B[i], s.C[i]);
-                    double night = ordinary / (4 * Math.PI) * mu0Em / (mu0Em + mueM)
+                    double earthlitReflectance = ordinary / (4 * Math.PI) * mu0Em / (mu0Em + mueM)
                         * (phaseTerm * (1 + s.Bs0[i]) + HLookup(mu0Em, ordinary) * HLookup(mueM, ordinary) - 1) * shM;
-                    rgb += ReflectanceColor * (1.0 / GreenAlbedoRatio) * light.EarthshineColor * (night * light.Earthshine / fullRef);
+                    rgb += ReflectanceColor * (1.0 / GreenAlbedoRatio) * light.EarthshineColor * (earthlitReflectance * light.Earthshine / fullRef);
                 }
 
                 radianceR[i] = (float)rgb.R; radianceG[i] = (float)rgb.G; radianceB[i] = (float)rgb.B;
             }
 
-            double adaptize = ladCount > 0 ? ladSum / ladCount : 1.0;
-            LastAdaptation = adaptize;
+            double adaptation = adaptationCount > 0 ? adaptationSum / adaptationCount : 1.0;
+            LastAdaptation = adaptation;
             // Pixels outside the disc margin end up transparent black.
             Array.Clear(output, 0, output.Length);
             foreach (int i in discIndex)
             {
                 var rgb = new Rgb(radianceR[i], radianceG[i], radianceB[i]);
                 // Linear mode halves the radiance and skips both adaptation and AdaptedWhite.
-                Rgb ds = light.LinearOutput ? rgb * 0.5
-                    : ToneMap.ApplyLocal(rgb * AdaptedWhite, adaptize, tone);
+                Rgb display = light.LinearOutput ? rgb * 0.5
+                    : ToneMap.ApplyLocal(rgb * AdaptedWhite, adaptation, tone);
                 // Alpha reaches 1 once a quarter of the Sun is visible and never drops below
                 // DarkSideOpacity before the edge mask. Example: 0.1 visible gives 0.4.
-                double da = Math.Max(Math.Min(1.0, smoothedVisible[i] * 4.0), light.DarkSideOpacity) * edge[i];
+                double alpha = Math.Max(Math.Min(1.0, smoothedVisible[i] * 4.0), light.DarkSideOpacity) * edge[i];
                 int o = i * 4;
-                output[o]     = EncodeSrgb(ds.R * storeInv);
-                output[o + 1] = EncodeSrgb(ds.G * storeInv);
-                output[o + 2] = EncodeSrgb(ds.B * storeInv);
-                output[o + 3] = (byte)Math.Max(0, Math.Min(255, (int)(da * 255.0 + 0.5)));
+                output[o]     = EncodeSrgb(display.R * storeInv);
+                output[o + 1] = EncodeSrgb(display.G * storeInv);
+                output[o + 2] = EncodeSrgb(display.B * storeInv);
+                output[o + 3] = (byte)Math.Max(0, Math.Min(255, (int)(alpha * 255.0 + 0.5)));
             }
         }
 
@@ -529,8 +529,8 @@ namespace MoonPhases
                 int a = Math.Min(N - 2, (int)fa), b = Math.Min(N - 2, (int)fb);
                 double ta = fa - a, tb = fb - b;
                 int i00 = a * N + b, i01 = i00 + 1, i10 = i00 + N, i11 = i10 + 1;
-                double Ba(float[] t) => (t[i00] * (1 - tb) + t[i01] * tb) * (1 - ta) + (t[i10] * (1 - tb) + t[i11] * tb) * ta;
-                e0 = Ba(mu0e); e1 = Ba(mue); sh = Ba(shadow);
+                double Bilinear(float[] t) => (t[i00] * (1 - tb) + t[i01] * tb) * (1 - ta) + (t[i10] * (1 - tb) + t[i11] * tb) * ta;
+                e0 = Bilinear(mu0e); e1 = Bilinear(mue); sh = Bilinear(shadow);
             }
         }
 

@@ -214,7 +214,7 @@ namespace MoonPhases {
                 loadingConfigFile = true;
                 Config.Reload();
                 loadingConfigFile = false;
-                ReloadSettings(textureSizeConfigValueChanged());
+                ReloadSettings(TextureSizeChanged());
                 Logger.LogInfo("Moon Phases config reloaded.");
             } catch (Exception exception) {
                 loadingConfigFile = false;
@@ -224,7 +224,7 @@ namespace MoonPhases {
                 Logger.LogWarning("Could not reload config file; retrying: " + exception.Message);
             }
 
-            bool textureSizeConfigValueChanged() => textureSizeSetting.Value != previousTextureSize;
+            bool TextureSizeChanged() => textureSizeSetting.Value != previousTextureSize;
         }
 
         private void BindConfig() {
@@ -440,9 +440,9 @@ namespace MoonPhases {
                 // Change in ObserverOffsetE over that one second, measured in Sun diameters.
                 // EclipseVisuals uses this rate to stretch the near-maximum phase to
                 // SolarTotalityVisualSeconds.
-                double daysPerSecond = Math.Abs(end.ObserverOffsetE - begin.ObserverOffsetE) /
+                double magnitudePerSecond = Math.Abs(end.ObserverOffsetE - begin.ObserverOffsetE) /
                                        (2.0 * state.SunAngularRadiusDeg);
-                visualSeparation = EclipseVisuals.VisualSeparation(state, daysPerSecond,
+                visualSeparation = EclipseVisuals.VisualSeparation(state, magnitudePerSecond,
                     Settings.SolarTotalityVisualSeconds);
             }
 

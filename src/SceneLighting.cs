@@ -72,7 +72,7 @@ internal static class SceneLighting
         ApplyLighting(__instance, env, dayInt, nightInt, morningInt, eveningInt);
     }
 
-    private static void ApplyLighting(EnvMan __instance, EnvSetup env,
+    private static void ApplyLighting(EnvMan envMan, EnvSetup env,
         float dayInt, float nightInt, float morningInt, float eveningInt)
     {
         // Cleared first so that any early return leaves the stealth hooks inactive and Describe
@@ -81,7 +81,7 @@ internal static class SceneLighting
         LastSolarFactor = 1f;
         LastLunarFactor = 1f;
         var plugin = Plugin.Instance;
-        var light = __instance != null ? __instance.m_dirLight : null;
+        var light = envMan != null ? envMan.m_dirLight : null;
         var cam = Plugin.MainCamera();
         if (plugin == null || light == null || env == null || cam == null || !plugin.LightingActive)
             return;

@@ -153,13 +153,13 @@ namespace MoonPhases
 			double dE = LunarModel.Wrap180(180.0 - state.ElongationDeg), dB = 0.0 - state.LunarLatitudeDeg;
 			// A 0.01° finite difference gives the local direction of increasing longitude on the
 			// sky.
-			Vector3 ppt = BodyDirection(frame, phase - 0.01f) - BodyDirection(frame, phase);
-			Vector3 longitude = ppt.normalized;
+			Vector3 step = BodyDirection(frame, phase - 0.01f) - BodyDirection(frame, phase);
+			Vector3 longitude = step.normalized;
 			if (settings.AstronomicalPosition)
 			{
-				ppt = Place(frame, sunPathDeg, state.SignedElongationDeg + 0.01,
+				step = Place(frame, sunPathDeg, state.SignedElongationDeg + 0.01,
 					state.LunarLatitudeDeg) - snap.MoonTrueDir;
-				longitude = ppt.normalized;
+				longitude = step.normalized;
 			}
 			Vector3 latitude = (pole - Vector3.Dot(pole, snap.MoonDir) * snap.MoonDir).normalized;
 			Vector3 offset = longitude * (float)dE + latitude * (float)dB;

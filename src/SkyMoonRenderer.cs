@@ -436,10 +436,10 @@ namespace MoonPhases
                 // Divides the eclipse dimming back out of the brightness, and the EclipseLight
                 // luminance applies it instead. The 1e-6 floor keeps totality (dimming 1) finite.
                 double aperture = state.RelativeBrightness / Math.Max(1e-6, 1.0 - state.LunarEclipseDimming01);
-                double eclipseApertureT = eclipse && optics != null
+                double haloFlux = eclipse && optics != null
                     ? aperture * EclipseLight.Luminance
                     : state.RelativeBrightness;
-                textures.UpdateHalo(snap.MoonAltitudeDeg, relFog, eclipseApertureT, textures.Adaptation, transition, moonRad, HaloExtent);
+                textures.UpdateHalo(snap.MoonAltitudeDeg, relFog, haloFlux, textures.Adaptation, transition, moonRad, HaloExtent);
                 halo.Object.SetActive(true);
                 // Opacity is clamped to 0..1 and also follows night opacity, so the halo fades by
                 // day.
@@ -1070,8 +1070,8 @@ namespace MoonPhases
             if (!up) return;
 
             // Refraction lifts the sun to its apparent altitude.
-            double apparentAltitude = Math.Asin(Mathf.Clamp(snap.SunDir.y, -1f, 1f)) * 180.0 / Math.PI;
-            double displayAltitude = settings.Refraction ? Atmosphere.ApparentAltitude(apparentAltitude) : apparentAltitude;
+            double trueAltitude = Math.Asin(Mathf.Clamp(snap.SunDir.y, -1f, 1f)) * 180.0 / Math.PI;
+            double displayAltitude = settings.Refraction ? Atmosphere.ApparentAltitude(trueAltitude) : trueAltitude;
             Vector3 level = new Vector3(snap.SunDir.x, 0, snap.SunDir.z);
             // Falls back to +z at the zenith, where the horizontal direction vanishes.
             level = level.sqrMagnitude > 1e-8f ? level.normalized : Vector3.forward;
@@ -1079,7 +1079,7 @@ namespace MoonPhases
             Vector3 displayDir = level * Mathf.Cos(altitudeRad) + Vector3.up * Mathf.Sin(altitudeRad);
 
             // Refraction also flattens the disc vertically.
-            float flatten = settings.Refraction ? (float)Atmosphere.VerticalFlattening(apparentAltitude) : 1f;
+            float flatten = settings.Refraction ? (float)Atmosphere.VerticalFlattening(trueAltitude) : 1f;
             Quaternion rotation = Quaternion.LookRotation(displayDir, snap.PoleAxis);
             Vector2 vertical = LocalVertical(rotation);
             float radius = snap.SunRadiusDisplayDeg * Mathf.Deg2Rad;
@@ -1104,11 +1104,11 @@ namespace MoonPhases
             double occlusion = 1.0;
             if (solarEclipse)
             {
-                Vector3 right = rotation * Vector3.right, up2 = rotation * Vector3.up;
+                Vector3 right = rotation * Vector3.right, upward = rotation * Vector3.up;
                 Vector3 toMoon = snap.EclipseMoonDir - snap.SunDir;
                 // toMoon is close to the angular offset in radians, so dividing by tan of the
                 // sun's radius expresses it in sun radii.
-                moonPos = new Vector2(Vector3.Dot(toMoon, right), Vector3.Dot(toMoon, up2)) / Mathf.Max(1e-6f, Mathf.Tan(radius));
+                moonPos = new Vector2(Vector3.Dot(toMoon, right), Vector3.Dot(toMoon, upward)) / Mathf.Max(1e-6f, Mathf.Tan(radius));
                 // Moon-to-sun radius ratio. For example, 0.26 / 0.25 gives 1.04, a moon large
                 // enough to cover the sun.
                 limb = snap.MoonRadiusDisplayDeg / Mathf.Max(1e-6f, snap.SunRadiusDisplayDeg);
