@@ -6,7 +6,7 @@ using System.Text;
 using Xunit;
 
 namespace MoonPhases.Tests;
-// The rules the jobs rest on, checked on the model classes directly.
+// The rules the plug-in rests on, checked on the model classes directly.
 public class ModelTests {
     static readonly LunarSettings Lunar = new LunarSettings();
     static double P => Lunar.SynodicPeriodDays;

@@ -11,8 +11,8 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 namespace MoonPhases.Tests {
-    /// <summary>One test a job, through the plug-in as the host joins it.</summary>
-    public class JobTests : HostedTest {
+    /// <summary>What the plug-in does, one test each, through the plug-in as the host joins it.</summary>
+    public class PluginTests : HostedTest {
         private static readonly string[] MoonKeys = {
             "moon_new", "moon_waxing_crescent", "moon_first_quarter", "moon_waxing_gibbous",
             "moon_full", "moon_waning_gibbous", "moon_last_quarter", "moon_waning_crescent"
