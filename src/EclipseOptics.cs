@@ -16,7 +16,7 @@ internal sealed class EclipseOptics {
 	/// Linear limb-darkening coefficient of the Sun's disc.
 	public const double LimbDarkening = 0.6;
 	private const int Bins = 600;
-	public const int ProfileBins = 600;
+	public const int ProfileBins = Bins;
 
 	private readonly double maxRadiusKm;
 	private readonly Rgb[] light;

@@ -20,7 +20,7 @@ namespace MoonPhases
         public const string HapkeFile = "moon_hapke.bin.gz";
 
         /// <summary>Mean lunar radius, metres.</summary>
-        public const double MoonRadiusM = 1737.4e3;
+        public const double MoonRadiusM = LunarModel.MoonRadiusKm * 1000.0;
 
         /// <summary>Scale from the stored albedo to the renderer's Lambert-equivalent albedo.</summary>
         private const float AlbedoScale = 0.8f;

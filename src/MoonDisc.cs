@@ -23,7 +23,7 @@ namespace MoonPhases
         /// </summary>
         private const float StoreScale = 1.6f;
         private const double Deg = Math.PI / 180.0;
-        private const double MoonRadiusKm = 1737.4;
+        private const double MoonRadiusKm = LunarModel.MoonRadiusKm;
         private const double EarthRadiusKm = 6371.0;
         private const int HTable = 256;
 

@@ -69,7 +69,7 @@ namespace MoonPhases
         private readonly MoonDisc disc;
 
         /// <summary>Radius of an edge-on orthographic disc, as a fraction of the texture side.</summary>
-        public const float DiscRadiusUv = 0.47f;
+        public const float DiscRadiusUv = MoonDisc.DiscRadiusUv;
 
         private readonly int size;
         private readonly byte[] work;
